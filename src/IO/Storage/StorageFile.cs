@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+using LANTAVEX.Common.Packets.Common;
+using LANTAVEX.Common.Packets.Storage;
+using LANTAVEX.Common.Packets.StorageData;
+using LANTAVEX.Extensions;
+using LANTAVEX.Packets;
+using LANTAVEX.Serialization;
+
+namespace LANTAVEX.Common.IO.Storage
+{
+	/// <summary>
+	/// Обёртка для записанного массива данных. Данные будут доступны только для чтения.
+	/// </summary>
+	public class StorageFile
+	{
+		private FileStream _stream;
+
+		public StorageFileMetadata Metadata { get; set; }
+
+		public static StorageFile Open(string path)
+		{
+			return new StorageFile(File.OpenRead(path));
+		}
+
+		public StorageFile(FileStream s)
+		{
+			_stream = s;
+			Metadata = StorageFileMetadata.Deserialize(s);
+		}
+
+		public Section ReadSection(SectionMetadata meta)
+		{
+			byte[] buf = ReadSectionBytes(meta);
+            Section section= Section.Deserialize(meta, buf);
+            return section;
+		}
+
+        public byte[] ReadSectionBytes(SectionMetadata meta)
+		{
+			// Reads the whole section, SectionSize bytes from its offset.
+			return ReadSectionBytes(meta, 0, (int)Metadata.StorageInfo.SectionSize);
+		}
+
+		public byte[] ReadSectionBytes(SectionMetadata meta, int offset, int length)
+		{
+			if (!meta.IsRecordedInFile)
+				throw new Exception("Секция отсутствует в файле.");
+			// The long sum avoids int overflow, so an offset past the file end is rejected rather
+			// than wrapping.
+			if (offset < 0 || length < 0 || (long)meta.Offset + offset + length > _stream.Length)
+				throw new InvalidDataException("Секция выходит за пределы файла.");
+			_stream.Position = meta.Offset + offset;
+			byte[] buf = _stream.ReadExact(length);
+			return buf;
+		}
+
+		public void Close()
+		{
+			_stream?.Close();
+			_stream = null;
+		}
+	}
+}
