@@ -176,9 +176,8 @@ namespace LANTAVEX.Common.Clients
         }
         private void _checkConnectionTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            // A ping with no response drops the connection; an exception from Send escapes this
-            // timer handler instead.
-            if (Send<Ping>(MainDeviceAddress) == null)
+            // A ping with no response drops the connection.
+            if (Send<Ping, Packet>(MainDeviceAddress, 1, 0) == null)
             {
                 InternalDisconnect();
             }

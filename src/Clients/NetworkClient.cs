@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using LANTAVEX.Common.Packets;
-using Helpers;
 using LANTAVEX.Packets.Helper;
 
 namespace LANTAVEX.Common.Clients
@@ -181,9 +180,9 @@ namespace LANTAVEX.Common.Clients
                     var inputBuffer = new byte[BufferSize];
                     while (true)
                     {
-                        // Read returns 0 when the peer closes; the loop keeps going until Read or
-                        // Decode throws.
+                        // Read returns 0 when the peer closes, which ends the loop.
                         var inputBytesReaded = Stream.Read(inputBuffer, 0, inputBuffer.Length);
+                        if (inputBytesReaded == 0) break;
 
                         OnBytesReceived(inputBuffer, inputBytesReaded);
 

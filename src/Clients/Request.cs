@@ -66,8 +66,12 @@ namespace LANTAVEX.Common.Clients
             }
         }
 
+        /// <summary>
+        /// Releases a caller still waiting for a response at once.
+        /// </summary>
         public void Cancel()
         {
+            try { _responseCollection.CompleteAdding(); } catch (ObjectDisposedException) { }
         }
     }
 }

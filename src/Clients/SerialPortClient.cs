@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using LANTAVEX.Common.Packets;
 using LANTAVEX.Common.Packets.Common;
-using Helpers;
 using LANTAVEX.Packets.Helper;
 
 namespace LANTAVEX.Common.Clients
@@ -110,6 +109,7 @@ namespace LANTAVEX.Common.Clients
                             while (true)
                             {
                                 var inputBytesReaded = Stream.Read(inputBuffer, 0, inputBuffer.Length);
+                                if (inputBytesReaded == 0) break;
 
                                 OnBytesReceived(inputBuffer, inputBytesReaded);
 

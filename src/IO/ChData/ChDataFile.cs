@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using LANTAVEX.Enums;
 using LANTAVEX.Packets;
 using LANTAVEX.Serialization;
-using Helpers;
 
 namespace LANTAVEX.Common.IO.ChData
 {

@@ -4,10 +4,6 @@ using System.ComponentModel;
 using LANTAVEX.Common.Packets;
 using LANTAVEX.Common.Packets.Storage;
 
-using Helpers.Arrays;
-using Helpers.Converters;
-using Helpers.IO;
-using Helpers.Time;
 
 namespace LANTAVEX.Common.IO.Converters
 {

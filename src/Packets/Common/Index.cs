@@ -1,9 +1,5 @@
 using System.Security.Cryptography;
 
-using Helpers;
-using Helpers.Time;
-using Helpers.Converters;
-using Helpers.Versions;
 
 using LANTAVEX;
 

@@ -33,8 +33,8 @@ namespace LANTAVEX.Common.Packets.Common
         /// <summary>
         /// The build stamp is packed as ShortDateTime; the value read from it is UTC.
         /// </summary>
-        public DateTime BuildUTCDateTime => new ShortDateTime( BuildShortDateTime ).DateTime;
-        public DateTime BuildDateTime => new ShortDateTime(BuildShortDateTime).DateTime.ToLocalTime();
+        public System.DateTime BuildUTCDateTime => new ShortDateTime( BuildShortDateTime ).DateTime;
+        public System.DateTime BuildDateTime => new ShortDateTime(BuildShortDateTime).DateTime.ToLocalTime();
 
         public Info() {}
 
@@ -108,6 +108,8 @@ namespace LANTAVEX.Common.Packets.Common
                    + "; ревизия: " + DeviceRevisionString
                    + "; дата сборки: " + BuildUTCDateTime.ToString( "yyyy-MM-dd HH-mm-ss" ) + " (UTC)";
         }
+
+        public override bool Equals(object obj) => Equals(obj as Info);
 
         public bool Equals(Info other) {
             // Equals is overridden without GetHashCode, so hashed collections still use reference

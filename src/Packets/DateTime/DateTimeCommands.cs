@@ -1,7 +1,5 @@
 using System;
 
-using Helpers.Time;
-using Helpers.Converters;
 
 namespace LANTAVEX.Common.Packets.DateTime
 {

@@ -1,4 +1,3 @@
-using Helpers.Converters;
 
 namespace LANTAVEX.Common.Packets.Internal
 {

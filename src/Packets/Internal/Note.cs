@@ -4,8 +4,9 @@ using LANTAVEX.Packets.Attributes;
 namespace LANTAVEX.Common.Packets.Internal
 {
     /// <summary>
-    /// In-process annotation. It has no serializable fields and no qualifier attribute.
+    /// In-process annotation. It has no serializable fields.
     /// </summary>
+    [PacketQualifiers(Units.Internal, InternalCommands.Note)]
     public class Note : Packet
     {
         [PacketField(0)]
@@ -18,7 +19,7 @@ namespace LANTAVEX.Common.Packets.Internal
         {
             // "hh" is the 12-hour clock and there is no AM/PM marker, so 1 PM and 1 AM print the
             // same.
-            return new DateTime(TimeStamp).ToString("hh:mm:ss - ") + Data;
+            return new System.DateTime(TimeStamp).ToString("hh:mm:ss - ") + Data;
         }
     }
 }

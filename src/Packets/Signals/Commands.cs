@@ -1,8 +1,5 @@
 using System.ComponentModel;
 
-using Helpers;
-using Helpers.Numerics;
-using Helpers.Converters;
 
 namespace LANTAVEX.Common.Packets.Signals
 {

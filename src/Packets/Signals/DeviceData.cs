@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using LANTAVEX.Packets.Attributes;
 using LANTAVEX.Processing.Compressing;
 using LANTAVEX.Serialization;
-using LANTAVEX.Serialization.Attributes;
 using LANTAVEX.Serialization.Exceptions;
 
 namespace LANTAVEX.Common.Packets.Signals

@@ -1,5 +1,3 @@
-using Helpers;
-using Helpers.Converters;
 
 namespace LANTAVEX.Common.Packets.Statuses
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using LANTAVEX.Serialization;
-using LANTAVEX.Serialization.Attributes;
 using LANTAVEX.Serialization.Exceptions;
 
 namespace LANTAVEX.Common.Packets.Statuses

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using LANTAVEX.Common.Packets.Common;
 using LANTAVEX.Common.Packets.Devices.BPR_2T;
 using LANTAVEX.Serialization;
-using LANTAVEX.Serialization.Attributes;
 
 namespace LANTAVEX.Common.Packets.Statuses
 {

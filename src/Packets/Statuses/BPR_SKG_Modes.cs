@@ -1,6 +1,5 @@
 using System.ComponentModel;
 
-using Helpers.Converters;
 
 namespace LANTAVEX.Common.Packets.Statuses
 {

@@ -1,7 +1,5 @@
 using System.ComponentModel;
 
-using Helpers;
-using Helpers.Converters;
 
 namespace LANTAVEX.Common.Packets.Statuses
 {

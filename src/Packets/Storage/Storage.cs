@@ -1,5 +1,4 @@
 using System;
-using LANTAVEX.IO.Devices;
 using LANTAVEX.DataTypes;
 using LANTAVEX.Packets;
 using LANTAVEX.Packets.Attributes;
@@ -33,7 +32,7 @@ namespace LANTAVEX.Common.Packets.Storage
             new byte[] { 0xEC, 0xD3, 0x51, 0x95, 0x58 },
         };
 
-        [SerializableField(0, 1)]
+        [SerializableField(0, 5)]
         public byte[] Value { get; internal set; }
 
         public bool IsValid

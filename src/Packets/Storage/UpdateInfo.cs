@@ -28,8 +28,8 @@ namespace LANTAVEX.Common.Packets.Storage
         [SerializableField(4)]
         public uint BuildShortDateTime { get; set; }
 
-        public DateTime BuildDateTime => new ShortDateTime(BuildShortDateTime).DateTime.ToLocalTime();
+        public System.DateTime BuildDateTime => new ShortDateTime(BuildShortDateTime).DateTime.ToLocalTime();
 
-        public string DeviceRevisionString => Info.GetRevisionString( DeviceType, DeviceRevision );
+        public string DeviceRevisionString => Common.Info.GetRevisionString( DeviceType, DeviceRevision );
     }
 }

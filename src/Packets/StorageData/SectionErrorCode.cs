@@ -1,5 +1,3 @@
-using Helpers.IO;
-using Helpers.Converters;
 
 namespace LANTAVEX.Common.Packets.StorageData
 {

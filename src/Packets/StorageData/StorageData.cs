@@ -68,12 +68,12 @@ namespace LANTAVEX.Common.Packets.StorageData
         [SerializableField(1, dimensional: true)]
         public long TimeTicks { get; internal set; }
 
-        private DateTime? _time;
+        private System.DateTime? _time;
         /// <summary>
         /// The value is computed on first access and cached. Later changes to TimeTicks are not
         /// reflected.
         /// </summary>
-        public DateTime Time => _time ?? (_time = DateTime.FromBinary(TimeTicks)).Value;
+        public System.DateTime Time => _time ?? (_time = System.DateTime.FromBinary(TimeTicks)).Value;
 
         [SerializableField(2, dimensional: true)]
         public long WorkTimeTicks { get; internal set; }

@@ -11,11 +11,16 @@ using LANTAVEX.Common.Packets.Common;
 using LANTAVEX.Common.Packets.Storage;
 using LANTAVEX.Common.Packets.StorageData;
 using LANTAVEX.Serialization;
+using Info = LANTAVEX.Common.Packets.Storage.Info;
+using GetInfo = LANTAVEX.Common.Packets.Storage.GetInfo;
+using Update = LANTAVEX.Common.Packets.Storage.Update;
+using SetUpdate = LANTAVEX.Common.Packets.Storage.SetUpdate;
 
 namespace LANTAVEX.Common.Clients.Devices.Common
 {
     public class StorageComponent : Component
     {
+        private const int NumberOfAttempts = 3, AttemptsDelay = 100;
         private volatile bool _isCanceled;
         private double _progress;
 
@@ -69,19 +74,19 @@ namespace LANTAVEX.Common.Clients.Devices.Common
             OnStateChanged(ComponentStates.Initialization);
 
             StorageInfo = null;
-            StorageInfo = UnderlyingDevice.Send<GetInfo, Info>();
+            StorageInfo = UnderlyingDevice.Send<GetInfo, Info>(NumberOfAttempts, AttemptsDelay);
 
             Id = null;
-            Id = UnderlyingDevice.Send<GetId, Id>()?.ToString();
+            Id = UnderlyingDevice.Send<GetId, Id>(NumberOfAttempts, AttemptsDelay)?.ToString();
 
-            OnStateChanged(StorageInfo == null ? ComponentStates.Error : ComponentStates.Ready);
+            OnStateChanged(StorageInfo == null ? ComponentStates.InitializationFailed : ComponentStates.Initialized);
         }
 
         public bool UpdateStorageInfo()
         {
-            StorageInfo = UnderlyingDevice.Send<GetInfo, Info>();
+            StorageInfo = UnderlyingDevice.Send<GetInfo, Info>(NumberOfAttempts, AttemptsDelay);
 
-            Id = UnderlyingDevice.Send<GetId, Id>()?.ToString();
+            Id = UnderlyingDevice.Send<GetId, Id>(NumberOfAttempts, AttemptsDelay)?.ToString();
 
             return StorageInfo != null && Id != null;
         }

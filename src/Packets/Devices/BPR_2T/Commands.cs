@@ -1,5 +1,3 @@
-using Helpers;
-using Helpers.Converters;
 
 using LANTAVEX.Common.Packets.Statuses;
 

@@ -1,7 +1,5 @@
 using LANTAVEX.Common.Packets.Statuses;
 
-using Helpers;
-using Helpers.Converters;
 
 namespace LANTAVEX.Common.Packets.Devices.DPS_9A
 {  

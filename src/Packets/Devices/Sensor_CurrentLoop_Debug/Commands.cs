@@ -1,6 +1,5 @@
 using System.ComponentModel;
 
-using Helpers;
 
 namespace LANTAVEX.Common.Packets.Devices.Sensor_CurrentLoop_Debug
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using LANTAVEX.Common.IO.ChData;
 using LANTAVEX.DataTypes;
 using LANTAVEX.IO.Files.Proj;
 using LANTAVEX.IO.Files.Proj.Entries;
@@ -22,7 +23,7 @@ namespace LANTAVEX.Common.Packets.StorageData.Common {
         public uint Index { get; }
         public ushort ChDataLength { get; }
 
-        public DateTime Time { get; private set; }
+        public System.DateTime Time { get; private set; }
         public TimeSpan WorkTime { get; private set; }
 
         public DataBlock(
@@ -61,7 +62,7 @@ namespace LANTAVEX.Common.Packets.StorageData.Common {
             }
         }
 
-        public void InitializeTime(uint startIndex, DateTime startDateTime, TimeSpan startTimeSpan, double valueStep) {
+        public void InitializeTime(uint startIndex, System.DateTime startDateTime, TimeSpan startTimeSpan, double valueStep) {
 
             // Blocks are timed relative to the first block; an index below it throws.
             var del = Index >= startIndex ? Index - startIndex : throw new NotImplementedException();

@@ -1,6 +1,3 @@
-using Helpers;
-using Helpers.Memory;
-using Helpers.Numerics;
 
 namespace LANTAVEX.Common.Packets.StorageData.SKG_1
 {
