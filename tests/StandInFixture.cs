@@ -3,6 +3,10 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using LANTAVEX.Common.Clients;
+using Xunit;
+
+// The clients' connect time-outs are short; tests on two cores keep to them when run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace LANTAVEX.Common.Tests
 {

@@ -123,8 +123,10 @@ namespace Stubs
                     new Thread(connection.Run) { IsBackground = true }.Start();
                 }
             }
-            catch (SocketException) { }
-            catch (ObjectDisposedException) { }
+            catch (Exception)
+            {
+                // The listener was stopped.
+            }
         }
 
         private void SendAsyncPackets()
