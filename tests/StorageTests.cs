@@ -84,7 +84,7 @@ namespace LANTAVEX.Common.Tests
 
             var metadata = storage.ReadAllMetadata(2, () => false).ToList();
             Assert.Equal(Enumerable.Range(0, Stand.SectionsCount), metadata.Select(m => m.Index));
-            Assert.Equal(new[] { 0, 2, 3, 4, 5, 7, 8 }, metadata.Where(m => !m.IsEmpty).Select(m => m.Index));
+            Assert.Equal(new[] { 0, 2, 3, 4, 5, 7, 8, 9 }, metadata.Where(m => !m.IsEmpty).Select(m => m.Index));
             Assert.Equal((DeviceTypes.MDPS_3_CurrentLoop, 4002u, typeof(DataSection)), (metadata[2].DeviceType, metadata[2].SerialNumber, metadata[2].ContentType));
             Assert.Equal(typeof(SKGDataSectionV1), metadata[7].ContentType);
             Assert.Null(metadata[1].ContentType);

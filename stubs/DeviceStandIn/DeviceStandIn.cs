@@ -375,6 +375,7 @@ namespace Stubs
                 [5] = SkgSection(4, 0x01),
                 [7] = SkgSectionV1(8, 0),
                 [8] = SkgSectionV1(9, 0x04),
+                [9] = SkgSection(8, 0x01),
             };
             foreach (var pair in sections)
             {

@@ -7,7 +7,7 @@ using LANTAVEX.Serialization;
 namespace LANTAVEX.Common.IO.ChData
 {
     /// <summary>
-    /// The section table sits at the end of the stream, preceded by its 4-byte count; channel data
+    /// The section table sits at the end of the stream, followed by its 4-byte count; channel data
     /// starts at offset 0 in table order.
     /// </summary>
     public class ChDataFile
@@ -25,8 +25,8 @@ namespace LANTAVEX.Common.IO.ChData
         {
             _stream = stream;
 
-            // Смещение в конец
-            _stream.Seek(0, SeekOrigin.End);
+            // Смещение к количеству секций в конце
+            _stream.Seek(-4, SeekOrigin.End);
 
             // Считывание таблицы размеров секций
             var length = (int)LANTAVEXHelper.FromByteArray<uint>(_stream, 4);
@@ -39,6 +39,7 @@ namespace LANTAVEX.Common.IO.ChData
             if (sectionsByteLength < 0 || sectionsByteLength > _stream.Length)
                 throw new InvalidDataException("Неверный размер таблицы секций");
 
+            _stream.Seek(-4 - sectionsByteLength, SeekOrigin.End);
             var sections = LANTAVEXHelper.FromByteArray<ChannelSection[]>(_stream, sectionsByteLength);
 
             var offset = 0L;

@@ -21,8 +21,8 @@ namespace LANTAVEX.Common.IO.Converters
                     return new StorToProjConverter(srcFile);
                 case ".storold":
                     return new StorOldToProjConverter();
-                // ".chdata" is listed as convertible but lands here, so IsExtensionConvertible can
-                // be true while GetConverter throws.
+                case ".chdata":
+                    return new ChDataToProjConverter();
                 default:
                     throw new NotSupportedException($"Расширение \"{System.IO.Path.GetExtension(srcFile)}\" не поддерживается.");
             }
