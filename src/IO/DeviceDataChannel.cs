@@ -87,7 +87,8 @@ namespace LANTAVEX.Common.IO
 
         public override void EndWriting()
         {
-            // Only the last section's length is set here. Earlier sections' lengths are never set.
+            // Only the last section's length is set here; earlier ones get theirs when the next
+            // section starts.
             _currentSection.Length = Stream.Length - _currentSection.Offset;
         }
 
@@ -107,6 +108,8 @@ namespace LANTAVEX.Common.IO
                     data.TimeStamp = _prevData.TimeStamp + _packetStep;
                 }
 
+                if (_currentSection != null)
+                    _currentSection.Length = Stream.Length - _currentSection.Offset;
                 _currentSection = new PacketSection()
                 {
                     BeginTimeStamp = data.TimeStamp,

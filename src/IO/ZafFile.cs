@@ -26,11 +26,15 @@ namespace LANTAVEX.Common.IO
 		public void Write(Packets.Packet packet)
 		{
 			DataChannelId dataChannel;
-			// Only DeviceData packets are handled; every other packet type returns here, so the
-			// ChannelDescription and Note branches below are never reached.
+			// DeviceData, ChannelDescription and Note packets are handled; every other packet type
+			// returns here. Descriptions and notes each share one channel.
 			if (packet is DeviceData deviceData)
 			{
 				dataChannel = new DataChannelId(packet.Unit, packet.Command, deviceData.Channel);
+			}
+			else if (packet is ChannelDescription || packet is Common.Packets.Internal.Note)
+			{
+				dataChannel = new DataChannelId(packet.Unit, packet.Command, 0);
 			}
 			else
 			{
@@ -41,10 +45,10 @@ namespace LANTAVEX.Common.IO
 			{
 				if (packet is DeviceData deviceData2)
 				{
-					// One DeviceData packet carries channels from Channel up to ChannelCount - 1,
-					// so a buffer is created for each of them, each mapped to the matching ADCData
-					// channel.
-					for (byte b = deviceData2.Channel; b < deviceData2.ChannelCount; b++)
+					// One DeviceData packet carries channels from Channel up to Channel +
+					// ChannelCount - 1, so a buffer is created for each of them, each mapped to the
+					// matching ADCData channel.
+					for (byte b = deviceData2.Channel; b < deviceData2.Channel + deviceData2.ChannelCount; b++)
 					{
 						value = new DeviceDataChannel(new DataChannelId(Common.Packets.Helper.Instance.GetPacketUnit(typeof(DeviceData)), Common.Packets.Helper.Instance.GetPacketCommand(typeof(DeviceData)), b), new DataChannelId(Acoustics.Packets.Helper.Instance.GetPacketUnit(typeof(ADCData)), Acoustics.Packets.Helper.Instance.GetPacketCommand(typeof(ADCData)), b), packet);
 						_dataChannels.Add(value.SourceDataChannelId, value);
@@ -64,7 +68,7 @@ namespace LANTAVEX.Common.IO
 
 			if (packet is DeviceData deviceData3)
 			{
-				for (byte b2 = deviceData3.Channel; b2 < deviceData3.ChannelCount; b2++)
+				for (byte b2 = deviceData3.Channel; b2 < deviceData3.Channel + deviceData3.ChannelCount; b2++)
 				{
 					// The key is a struct copy reused per channel; a channel missing from the
 					// dictionary is skipped through the null check.
@@ -81,19 +85,16 @@ namespace LANTAVEX.Common.IO
 
 		public void Close()
 		{
-			// The output always goes to temp/res.zaf under the current directory, overwriting any
-			// earlier file.
-			string path = Path.Combine(Directory.GetCurrentDirectory(), "temp", "res.zaf");
-			FileStream fileStream = File.Create(path);
+			// The output goes to the path given, overwriting any earlier file.
+			FileStream fileStream = File.Create(_path);
 			foreach (ZafDataChannel value in _dataChannels.Values)
 			{
 				value.EndWriting();
 				foreach (PacketSection packetSection in value.PacketSections)
 				{
-					// Sections get their offset from the combined file length before this
-					// channel's data is appended, so offsets point at the start of the channel's
-					// bytes.
-					packetSection.Offset = fileStream.Length;
+					// Section offsets are counted from the start of the channel's bytes, which
+					// begin at the combined file length before this channel's data is appended.
+					packetSection.Offset += fileStream.Length;
 				}
 
 				value.Stream.Seek(0L, SeekOrigin.Begin);
