@@ -49,13 +49,13 @@ namespace LANTAVEX.Common.Tests
         }
 
         [Fact]
-        public void InitialisingGetsTheStorageInfoAndId()
+        public async System.Threading.Tasks.Task InitialisingGetsTheStorageInfoAndId()
         {
             var storage = Storage();
             var states = new List<ComponentStates>();
             storage.StateChanged += (s, state) => states.Add(state);
 
-            storage.InitializeAsync().Wait();
+            await storage.InitializeAsync();
 
             Assert.Equal(new[] { ComponentStates.Initialization, ComponentStates.Initialized }, states);
             Assert.Equal((Stand.SectionSize, (uint) Stand.SectionSize * Stand.SectionsCount), (storage.StorageInfo.SectionSize, storage.StorageInfo.Size));
