@@ -74,8 +74,6 @@ namespace LANTAVEX.DataTypes
         public ShortDateTime(DateTime utcTime) : this((uint) (utcTime.ToUniversalTime() - Epoch).TotalSeconds) { }
 
         public DateTime DateTime => Epoch.AddSeconds(SecondsCount);
-
-        public override string ToString() => DateTime.ToString("yyyy-MM-dd HH:mm:ss");
     }
 }
 

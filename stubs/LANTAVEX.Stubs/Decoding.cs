@@ -23,12 +23,10 @@ namespace LANTAVEX.Decoding
         private int _length;
         private readonly object _syncRoot = new object();
 
-        public bool ReverseMode { get; }
-
+        /// <summary>reverseMode is accepted for the callers' sake; frames are read in one order only.</summary>
         public LANTAVEXPacketDecoder(THelper helper, bool reverseMode, bool decodeTimeStamp, int bufferSize)
         {
             _helper = helper;
-            ReverseMode = reverseMode;
             _decodeTimeStamp = decodeTimeStamp;
             _buffer = new byte[bufferSize];
         }
