@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using LANTAVEX.Common.Clients;
 using LANTAVEX.Common.Clients.Devices;
-using LANTAVEX.Common.Decoding;
 using LANTAVEX.Common.Packets;
 using LANTAVEX.Common.Packets.Common;
 using LANTAVEX.Common.Packets.DateTime;

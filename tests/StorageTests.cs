@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using LANTAVEX.Common.Clients;
-using LANTAVEX.Common.Clients.Devices;
 using LANTAVEX.Common.Clients.Devices.Common;
 using LANTAVEX.Common.IO.Storage;
 using LANTAVEX.Common.Packets;

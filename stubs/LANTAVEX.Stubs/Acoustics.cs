@@ -1,6 +1,5 @@
 // Replacement of the outside LANTAVEX.Acoustics.Packets namespaces and of
 // LANTAVEX.Streams.ValueStreams: the packets of the .zaf format, with their own helper and units.
-using System;
 using LANTAVEX.Acoustics.Packets.Internal;
 using LANTAVEX.CRC;
 using LANTAVEX.Packets;

@@ -115,7 +115,7 @@ namespace LANTAVEX.Packets
         public static object FromByteArray(byte[] buffer, int offset, int length, Type type, SerializableFieldAttribute attribute = null)
         {
             var end = length < 0 ? buffer.Length : offset + length;
-            return Serializer.Read(buffer, ref offset, end, type, attribute ?? new SerializableFieldAttribute(0));
+            return Serializer.Read(buffer, ref offset, end, type, attribute ?? Serializer.Whole);
         }
 
         /// <summary>Reads length bytes of the stream as T; with requireKnownLength they must all be there.</summary>
@@ -129,7 +129,7 @@ namespace LANTAVEX.Packets
         public static void ToByteArray(object value, Stream stream)
         {
             using (var writer = new BinaryWriter(stream, System.Text.Encoding.ASCII, true))
-                Serializer.Write(writer, value, value.GetType(), new SerializableFieldAttribute(0));
+                Serializer.Write(writer, value, value.GetType(), Serializer.Whole);
         }
     }
 }

@@ -4,9 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text;
-using LANTAVEX.IO.Files.Proj;
 using LANTAVEX.IO.Files.Proj.Entries;
 using LANTAVEX.IO.Hierarchy;
 using LANTAVEX.IO.Streams;
@@ -214,7 +212,7 @@ namespace LANTAVEX.IO.Files.Proj
                     {
                         writer.Write(point.X);
                         writer.Write(!point.IsEmpty);
-                        if (!point.IsEmpty) Serializer.Write(writer, point.Y, entry.ValueType, new SerializableFieldAttribute(0));
+                        if (!point.IsEmpty) Serializer.Write(writer, point.Y, entry.ValueType, Serializer.Whole);
                     }
                 }
             }
@@ -246,7 +244,7 @@ namespace LANTAVEX.IO.Files.Proj
                         if (reader.ReadBoolean())
                         {
                             var position = (int) reader.BaseStream.Position;
-                            y = Serializer.Read(bytes, ref position, bytes.Length, valueType, new SerializableFieldAttribute(0));
+                            y = Serializer.Read(bytes, ref position, bytes.Length, valueType, Serializer.Whole);
                             reader.BaseStream.Position = position;
                         }
                         entry.Points.Add(new Point<decimal, object>(x, y));

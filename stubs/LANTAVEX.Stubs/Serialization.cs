@@ -103,7 +103,8 @@ namespace LANTAVEX.Serialization
     {
         private const BindingFlags Members = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
         private static readonly ConcurrentDictionary<Type, SerializableObjectInfo> Infos = new ConcurrentDictionary<Type, SerializableObjectInfo>();
-        private static readonly SerializableFieldAttribute Whole = new SerializableFieldAttribute(0);
+        /// <summary>The attribute of a member with no count: a value, or an array or string that takes the rest.</summary>
+        internal static readonly SerializableFieldAttribute Whole = new SerializableFieldAttribute(0);
 
         public static SerializableObjectInfo GetInfo<T>() => GetInfo(typeof(T));
 
