@@ -18,6 +18,16 @@ namespace LANTAVEX.Common.Tests
         public int UdpPort { get; } = FreePort(SocketType.Dgram, ProtocolType.Udp);
         public Stubs.DeviceStandIn Devices { get; private set; }
 
+        /// <summary>
+        /// The clients' listeners block pool threads for as long as they are connected; on two
+        /// cores the pool would add the threads that the stand-in and the UDP listener need only
+        /// slowly.
+        /// </summary>
+        static StandInFixture()
+        {
+            System.Threading.ThreadPool.SetMinThreads(32, 32);
+        }
+
         public StandInFixture()
         {
             Start();
