@@ -117,8 +117,8 @@ namespace LANTAVEX.Common.Tests
             var text = RoundTrip<Acknowledge>(ack).ToString();
             Assert.Equal("Ack Src: 2; Dest: 0; Unit: Storage [5]; Command: GetData [2]; Device: Storage; Result: Error Message: fault\0\0", text);
 
-            var silent = new Acknowledge { PacketUnit = 0x80, PacketCommand = 9, Result = AcknowledgeResults.Ok, Message = "\0" };
-            Assert.Equal("Ack Src: 0; Dest: 0; Unit:  [128]; Command:  [9]; Device: Unknown; Result: Ok", silent.ToString());
+            var silent = RoundTrip<Acknowledge>(new Acknowledge { PacketUnit = 0x80, PacketCommand = 9, Result = AcknowledgeResults.UnitUnknow, Message = "" });
+            Assert.Equal("Ack Src: 0; Dest: 0; Unit:  [128]; Command:  [9]; Device: Unknown; Result: UnitUnknow", silent.ToString());
         }
 
         internal static Status Status(ushort config, double current, params Bpr2TLeds[] activeLeds)
@@ -167,15 +167,15 @@ namespace LANTAVEX.Common.Tests
         {
             var leds = new Dictionary<Bpr2TLeds, BPR_2T_LedGlowStatuses>
             {
-                [Bpr2TLeds.Mode3] = BPR_2T_LedGlowStatuses.SwitchedOn,
-                [Bpr2TLeds.Mode10] = BPR_2T_LedGlowStatuses.SwitchedOn,
-                [Bpr2TLeds.Mode4] = BPR_2T_LedGlowStatuses.Flashing,
+                [Bpr2TLeds.Mode2] = BPR_2T_LedGlowStatuses.SwitchedOn,
+                [Bpr2TLeds.Mode9] = BPR_2T_LedGlowStatuses.SwitchedOn,
             };
             var bytes = LANTAVEX.Serialization.Serializer.Serialize(new Config(leds));
             var config = LANTAVEX.Serialization.Serializer.Deserialize<Config>(bytes, 0, bytes.Length);
-            Assert.Equal(new byte[] { 0b100, 0b10 }, bytes);
-            Assert.Equal(BPR_2T_LedGlowStatuses.SwitchedOff, config.Leds[Bpr2TLeds.Mode3]);
-            Assert.False(config.IsEquals(leds));
+            Assert.Equal(new byte[] { 0b1111_1101, 0b10 }, bytes);
+            Assert.Equal(new[] { Bpr2TLeds.Mode2, Bpr2TLeds.Mode9 }, config.Leds.Where(l => l.Value == BPR_2T_LedGlowStatuses.SwitchedOn).Select(l => l.Key));
+            Assert.Equal(8, config.Leds.Count(l => l.Value == BPR_2T_LedGlowStatuses.SwitchedOff));
+            Assert.True(config.IsEquals(leds));
 
             var slave = new SlaveDeviceStatus(4, Bpr2TLeds.Detection2);
             Assert.Equal(4.0, slave.CurrentLoopAmperage);
@@ -206,6 +206,8 @@ namespace LANTAVEX.Common.Tests
             Assert.Equal(new double[] { -2, -4, -6 }, raw.GetChannel(1));
             Assert.Equal(100, raw.PacketRate);
             Assert.Throws<ArgumentException>(() => raw.GetChannel(2));
+            var trailing = new DeviceData { TypeBits = 0x10, RowData = new byte[] { 1, 0, 2, 0, 3, 0, 0xEE } };
+            Assert.Equal(new ushort[] { 1, 2, 3 }, (ushort[]) trailing.Data);
 
             // First the index of the first sample, then two absolute values and per-channel deltas.
             var coded = new byte[16];

@@ -276,7 +276,9 @@ namespace LANTAVEX.Serialization
             var result = Create(type);
             foreach (var field in GetInfo(type).Fields)
             {
-                if (position >= end)
+                // A string or array that takes the rest of the buffer reads as empty when no bytes are left.
+                var takesRest = (field.Type == typeof(string) || field.Type.IsArray) && !field.Attribute.IsFixed;
+                if (position >= end && !takesRest)
                 {
                     if (field.Attribute.CanBeSkiped) continue;
                     throw new InvalidLengthException("Нет данных для поля " + field.MemberInfo.Name + ".");

@@ -155,7 +155,7 @@ namespace LANTAVEX.Common.Packets.Signals
                     // Any trailing bytes that do not fill a whole value are dropped from the
                     // count.
                     _data = Array.CreateInstance( ValueType, RowData.Length/System.Runtime.InteropServices.Marshal.SizeOf(ValueType));
-                    Buffer.BlockCopy( RowData, 0, _data, 0, RowData.Length );
+                    Buffer.BlockCopy( RowData, 0, _data, 0, Buffer.ByteLength( _data ) );
                     break;
                 case DeviceDataCompressionTypes.DynamicInt:
                     int offset = 0;

@@ -68,8 +68,8 @@ namespace LANTAVEX.Common.Packets.Devices.BPR_2T
         private Config() { /* Only for serializing */ }
 
         /// <summary>
-        /// Only modes given as SwitchedOn set their bit; missing or other values leave it clear.
-        /// Bits 10 to 15 stay zero.
+        /// The bit is active-low, as Leds reads it: only modes given as SwitchedOn leave their bit
+        /// clear; missing or other values set it. Bits 10 to 15 stay zero.
         /// </summary>
         public Config(Dictionary<Bpr2TLeds, BPR_2T_LedGlowStatuses> leds)
         {
@@ -78,9 +78,8 @@ namespace LANTAVEX.Common.Packets.Devices.BPR_2T
             for(int i=0; i < _ledsToDeserialize.Length; i++)
             {
                 Bpr2TLeds led = _ledsToDeserialize[i];
-                if(leds.TryGetValue(led, out BPR_2T_LedGlowStatuses value))
-                    if(value == BPR_2T_LedGlowStatuses.SwitchedOn)
-                        bits[i] = true;
+                if(!leds.TryGetValue(led, out BPR_2T_LedGlowStatuses value) || value != BPR_2T_LedGlowStatuses.SwitchedOn)
+                    bits[i] = true;
             }
             _rawData = new byte[2];
             // BitArray copies bit 0 into the low bit of byte 0, so Mode1..Mode8 fill byte 0 and
