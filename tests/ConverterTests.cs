@@ -81,11 +81,23 @@ namespace LANTAVEX.Common.Tests
             Assert.Equal("Устройство", dps.DetailedInfo.Keys.ElementAt(1));
             Assert.Equal(100, ((LANTAVEX.Common.Packets.StorageData.ExtraInfo) Assert.Single(Markers(dps, "Маркеры 1")).Y).WorkTime.TotalSeconds);
             Assert.Equal(new uint[] { 100, 108, 116 }, Markers(dps, "Маркеры 2").Select(p => ((BlockExtraInfo) p.Y).Index));
+            // Both channels of a block start at its work time (100 s) and rise by the step of 8 Hz.
+            var start = (decimal) TimeSpan.FromSeconds(100).Ticks;
+            foreach (var channel in new[] { "Канал 1", "Канал 2" })
+                Assert.Equal(Enumerable.Range(0, 24).Select(i => start + i * 1_250_000m), dps.Entries[channel].Points.Select(p => p.X));
+            Assert.Equal(Markers(dps, "Маркеры 2").Select(p => (decimal) ((BlockExtraInfo) p.Y).WorkTimeTicks), Markers(dps, "Маркеры 2").Select(p => p.X));
 
             var skg = projects["flash СКГ-1 (4-20 мА) №5001 SKGDataSection"];
             Assert.Equal(3 * 32, skg.Entries["Канал 1 - шум"].Points.Count);
             Assert.Equal((sbyte) 25, skg.Entries["Температура МК (°C)"].Points.First(p => !p.IsEmpty).Y);
             Assert.Equal(2, Markers(skg, "Срабатывание алгоритма").Count);
+            // The section's scalars and marker stand at its work time, where both regular streams
+            // start, and the scalars again at the end of the first one.
+            var marker = Markers(skg, "Маркеры")[0];
+            var noise = skg.Entries["Канал 1 - шум"].Points;
+            Assert.Equal((decimal) ((LANTAVEX.Common.Packets.StorageData.ExtraInfo) marker.Y).WorkTime.Ticks, marker.X);
+            Assert.Equal((marker.X, marker.X), (noise[0].X, skg.Entries["Канал 1 - сигнал"].Points[0].X));
+            Assert.Equal(new[] { marker.X, noise[31].X }, Markers(skg, "Температура МК (°C)").Take(2).Select(p => p.X));
             Assert.Equal(16, projects["flash СКГ-1 (4-20 мА) №5001 SKGDataSectionV1"].Entries.Keys.Count(k => k.StartsWith("Канал 1 (")));
         }
 
@@ -190,6 +202,14 @@ namespace LANTAVEX.Common.Tests
             Assert.Equal(new object[] { (short) 0, (short) 1, (short) 2, (short) 30, (short) 31 }, channel1.Select(p => p.Y));
             Assert.Equal(new decimal[] { 0, 10000, 20000, 30000, 40000 }, channel1.Select(p => p.X));
             Assert.Equal(new object[] { (ushort) 100, (ushort) 101 }, proj.Entries["Канал 2"].Points.Select(p => p.Y));
+
+            // A table that does not fit the file: nothing is left behind.
+            var bytes = File.ReadAllBytes(path);
+            BitConverter.GetBytes(4u).CopyTo(bytes, bytes.Length - 4);
+            var bad = Path.Combine(_folder, "bad.chdata");
+            File.WriteAllBytes(bad, bytes);
+            Assert.Throws<InvalidDataException>(() => Converter.GetConverter(bad).Convert(bad, _folder));
+            Assert.False(Directory.Exists(Path.Combine(_folder, "bad")));
         }
 
         [Fact]

@@ -43,8 +43,8 @@ namespace LANTAVEX.IO.Streams
     public interface IRegularPointStream : IPointStream
     {
         /// <summary>
-        /// Writes the values from x on, one step apart, moves x past them, and sets interruption
-        /// where x does not follow on from the last write.
+        /// Writes the values from x on, one step apart, and leaves x as it was; sets interruption
+        /// where x does not follow on from the stream's last point.
         /// </summary>
         void Write(ref decimal x, Array values, ref bool interruption);
     }
@@ -115,10 +115,11 @@ namespace LANTAVEX.IO.Files.Proj.Entries
         {
             if (Points.Count > 0 && x != XMax + (decimal) Step)
                 interruption = true;
+            var at = x;
             foreach (var value in values)
             {
-                Write(x, Convert.ChangeType(value, typeof(T)));
-                x += (decimal) Step;
+                Write(at, Convert.ChangeType(value, typeof(T)));
+                at += (decimal) Step;
             }
         }
     }

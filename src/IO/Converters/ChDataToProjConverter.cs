@@ -24,15 +24,15 @@ namespace LANTAVEX.Common.IO.Converters
         {
             string filename = Path.GetFileNameWithoutExtension(srcFileName);
             string destPath = Path.Combine(destFolder, filename);
-            Directory.CreateDirectory(destPath);
-
             string projFile = Path.Combine(destPath, filename + ".proj");
-
-            var projFileObj = ProjFile.Create(projFile, typeof(TimeSpan));
+            ProjFile projFileObj;
 
             using (var stream = File.OpenRead(srcFileName))
             {
+                // The source is opened first, so a file that cannot be read leaves nothing behind.
                 var chData = new ChDataFile(stream);
+                Directory.CreateDirectory(destPath);
+                projFileObj = ProjFile.Create(projFile, typeof(TimeSpan));
 
                 for (var i = 0; i < chData.Channels.Count; i++)
                 {

@@ -183,9 +183,8 @@ namespace LANTAVEX.Common.Packets.StorageData.SKG_1 {
 
 
         /// <summary>
-        /// Regular streams are written first because each Write advances workTime to the end of
-        /// what it wrote; the scalar values are then stamped at that time and again at the last X
-        /// of the first regular stream.
+        /// Every regular stream is written from the section's work time; the scalar values are
+        /// stamped at that time and again at the last X of the first regular stream.
         /// </summary>
         public override void WriteToProjFile(ProjFile proj, Dictionary<string, List<Point<decimal, object>>> markerCollections) {
             InitializeEntries(proj);

@@ -145,8 +145,8 @@ namespace LANTAVEX.Common.Packets.StorageData.SKG_1 {
 
 
         /// <summary>
-        /// Order matters: regular streams advance workTime, the scalar values are stamped there,
-        /// then stamped again at the end of the first regular stream.
+        /// Regular streams are written from workTime, the scalar values are stamped there, then
+        /// stamped again at the end of the first regular stream.
         /// </summary>
         public override void WriteToProjFile(ProjFile proj, Dictionary<string, List<Point<decimal, object>>> markerCollections) {
             InitializeEntries(proj);
