@@ -74,6 +74,14 @@ namespace LANTAVEX.Common.Tests
                     Assert.IsType<Info>(client.Send<GetInfo>());
                     client.Disconnect();
                     Assert.Equal(ClientStates.Disconnected, client.State);
+
+                    // Moving the client to the bridge closes the port, so another client can open it.
+                    client.Connect(path);
+                    client.ConnectTcp("127.0.0.1", _standIn.TcpPort);
+                    var next = new SerialPortClient(false, 1000);
+                    next.Connect(path);
+                    next.Disconnect();
+                    client.Disconnect();
                 }
                 finally
                 {
@@ -89,13 +97,29 @@ namespace LANTAVEX.Common.Tests
             var datagrams = new BlockingCollection<byte[]>();
             client.UdpDataReceived += (s, data) => datagrams.Add(data);
 
-            client.Connect("127.0.0.1", _standIn.TcpPort, FreePort(System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp));
+            var udpPort = FreePort(System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
+            client.Connect("localhost", _standIn.TcpPort, udpPort);
 
             Assert.Equal(ClientStates.Connected, client.State);
             Assert.Equal(_standIn.UdpPort, client.RemoteUdpPort);
             Assert.True(datagrams.TryTake(out var datagram, 3000));
             Assert.IsType<DeviceData>(Assert.Single(PacketTests.RoundTrip(datagram)));
             Assert.IsType<Info>(client.Send<GetInfo>());
+
+            // The device closing the link is reported.
+            _standIn.Dispose();
+            WaitFor(() => client.State == ClientStates.Disconnected);
+
+            // A local UDP port already taken leaves the session without UDP data, and does not
+            // stop the next connect or disconnect.
+            _standIn.Start();
+            using (new System.Net.Sockets.UdpClient(udpPort))
+            {
+                client.Connect("127.0.0.1", _standIn.TcpPort, udpPort);
+                client.Disconnect();
+                client.Connect("127.0.0.1", _standIn.TcpPort, udpPort);
+            }
+            Assert.Equal(ClientStates.Connected, client.State);
             client.Disconnect();
             Assert.Equal(ClientStates.Disconnected, client.State);
         }
@@ -230,7 +254,21 @@ namespace LANTAVEX.Common.Tests
             client.Disconnect();
             System.Threading.Thread.Sleep(500);
             Assert.Equal(ClientStates.Disconnected, client.State);
-            Assert.Equal(new[] { ClientStates.Connecting, ClientStates.Connected, ClientStates.Disconnected }, states);
+            // The loss is reported, and so is every attempt that fails while the device is away.
+            var attempts = Enumerable.Repeat(new[] { ClientStates.Disconnected, ClientStates.Connecting }, (states.Count - 2) / 2);
+            Assert.Equal(attempts.SelectMany(a => a).Append(ClientStates.Connected).Append(ClientStates.Disconnected), states);
+        }
+
+        [Fact]
+        public void KeepAliveDropsALinkWhoseDeviceStopsAnswering()
+        {
+            var client = _standIn.ConnectTcp();
+            var states = States(client);
+
+            _standIn.Devices.Silent = true;
+
+            WaitFor(() => client.State == ClientStates.Disconnected);
+            Assert.Equal(new[] { ClientStates.Disconnected }, states);
         }
 
         [Fact]

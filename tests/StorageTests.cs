@@ -109,6 +109,15 @@ namespace LANTAVEX.Common.Tests
                 storage.Cancel();
             }
             Assert.Equal(1, chunks);
+
+            // Sections 2 and 3 make one run, 5 another: the cancel holds across them.
+            var sections = new List<byte[]>();
+            foreach (var section in storage.ReadSections(new List<int> { 2, 3, 5 }, 2, () => false))
+            {
+                sections.Add(section);
+                storage.Cancel();
+            }
+            Assert.Equal(_standIn.Devices.Flash.Skip(2 * Stand.SectionSize).Take(Stand.SectionSize), Assert.Single(sections));
         }
 
         [Fact]
@@ -157,6 +166,12 @@ namespace LANTAVEX.Common.Tests
             var infos = storage.GetAllUpdateInfos().ToList();
             Assert.Equal(new byte[] { 0, 1 }, infos.Select(i => i.Number));
             Assert.Equal(("БПР-2Т R2.21", 2), (infos[1].DeviceRevisionString, (int) infos[1].TotalCount));
+
+            // With one attempt a block, a block that got no answer is sent again when the caller
+            // goes on.
+            _standIn.Devices.Silent = true;
+            storage.UploadUpdate(path, 2, 1, () => { _standIn.Devices.Silent = false; return true; });
+            Assert.Equal(_standIn.Devices.Updates[1], _standIn.Devices.Updates[2]);
 
             var error = Assert.ThrowsAny<Exception>(() => storage.UploadUpdate(path, 5, 2, () => false));
             Assert.Contains("Result: Error", error.Message);

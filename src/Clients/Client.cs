@@ -22,8 +22,8 @@ namespace LANTAVEX.Common.Clients
         public delegate void StateChangedEventHandler(object sender, ClientStates state);
         public event StateChangedEventHandler StateChanged;
         /// <summary>
-        /// Repeated states are ignored. On an automatic reconnect the state stays unchanged and no
-        /// event fires, because the method returns before assignment.
+        /// Repeated states are ignored. A lost link is reported as Disconnected before the
+        /// automatic reconnect starts.
         /// </summary>
         protected void OnStateChanged(ClientStates state)
         {
@@ -40,6 +40,8 @@ namespace LANTAVEX.Common.Clients
                         _checkConnectionTimer.Stop();
                         if (AutoReconnect && !IsDisconnecting)
                         {
+                            this.State = state;
+                            StateChanged?.Invoke(this, State);
                             Task.Factory.StartNew(() =>
                             {
                                 try
@@ -138,6 +140,7 @@ namespace LANTAVEX.Common.Clients
         public ClientStates State { get; private set; } = ClientStates.Disconnected;
 
         private readonly Dictionary<int, object> _requestSyncObjects = new Dictionary<int, object>();
+        private readonly object _sendSyncRoot = new object();
         public ClientStatistics Statistics { get; } = new ClientStatistics(1000, 3);
 
         public SortedDictionary<byte, Device> Devices { get; } = new SortedDictionary<byte, Device>();
@@ -342,10 +345,13 @@ namespace LANTAVEX.Common.Clients
         }
         protected void InternalSendOneWay(Packet packet)
         {
-            packet.SourceAddress = PCAddress;
-            var data = Packets.Helper.Instance.EncodePacket(packet, true);
-            Stream.Write(data, 0, data.Length);
-            Stream.Flush();
+            lock (_sendSyncRoot)
+            {
+                packet.SourceAddress = PCAddress;
+                var data = Packets.Helper.Instance.EncodePacket(packet, true);
+                Stream.Write(data, 0, data.Length);
+                Stream.Flush();
+            }
             OnPacketSended(packet);
         }
 
@@ -356,27 +362,32 @@ namespace LANTAVEX.Common.Clients
         /// </summary>
         protected IEnumerable<Packet> InternalSend(Packet packet, Func<Packet, bool> continueHandlingPredicate, int timeout)
         {
-            // Пакетам присваивается уникальное значение временной метки.
-            // Это даёт возможность сопоставлять их с ответами.
-            if (packet.TimeStamp == _lastOutgoingPacketTimeStamp) packet.TimeStamp++;
-            // Uniqueness holds only against the immediately preceding packet, not against all
-            // pending requests.
-            _lastOutgoingPacketTimeStamp = packet.TimeStamp;
-            // Передача данных
-            packet.SourceAddress = PCAddress;
-            var data = Packets.Helper.Instance.EncodePacket(packet, true);
             var request = new Request(packet, continueHandlingPredicate);
-            lock (_requestList)
-            {
-                // Registered before writing so a fast reply cannot arrive before it can be
-                // matched.
-                _requestList.Add(request);
-            }
-            Stream.Write(data, 0, data.Length);
-            Stream.Flush();
-            OnPacketSended(packet);
             try
             {
+                // Stamp and frame are taken one sender at a time, so the keep-alive timer and a
+                // caller's thread neither share a stamp nor mix their bytes.
+                lock (_sendSyncRoot)
+                {
+                    // Пакетам присваивается уникальное значение временной метки.
+                    // Это даёт возможность сопоставлять их с ответами.
+                    if (packet.TimeStamp == _lastOutgoingPacketTimeStamp) packet.TimeStamp++;
+                    // Uniqueness holds only against the immediately preceding packet, not against
+                    // all pending requests.
+                    _lastOutgoingPacketTimeStamp = packet.TimeStamp;
+                    // Передача данных
+                    packet.SourceAddress = PCAddress;
+                    var data = Packets.Helper.Instance.EncodePacket(packet, true);
+                    lock (_requestList)
+                    {
+                        // Registered before writing so a fast reply cannot arrive before it can be
+                        // matched; a write that fails still unregisters it below.
+                        _requestList.Add(request);
+                    }
+                    Stream.Write(data, 0, data.Length);
+                    Stream.Flush();
+                }
+                OnPacketSended(packet);
                 foreach (var p in request.GetResponse(timeout))
                 {
                     yield return p;

@@ -53,13 +53,21 @@ namespace LANTAVEX.Common.Clients
             switch (state)
             {
                 case ClientStates.Connected:
+                    try
+                    {
+                        // Opened here rather than in the task, so a Disconnected that follows at
+                        // once finds it to close. Binds LocalUdpPort, so a second client on the
+                        // same machine needs a different local port, or the session has no UDP.
+                        _udpClient = new UdpClient(LocalUdpPort);
+                        _udpClient.Connect(Host, RemoteUdpPort);
+                    }
+                    catch (Exception e)
+                    {
+                        Debug.WriteLine("UDP CONNECT ERROR: " + e.Message);
+                        break;
+                    }
                     _udpListenerTask = Task.Factory.StartNew(() =>
                     {
-                        // Binds LocalUdpPort, so a second client on the same machine needs a
-                        // different local port or this constructor throws inside the task.
-                        _udpClient = new UdpClient(LocalUdpPort);
-                        _udpClient.Connect(new IPEndPoint(IPAddress.Parse(Host), RemoteUdpPort));
-
                         IPEndPoint endPoint = null;
                         try
                         {
@@ -147,7 +155,9 @@ namespace LANTAVEX.Common.Clients
                 }
                 catch
                 {
-                    // Any failure leaves the state Disconnected and rethrows to the caller.
+                    // Any failure closes what was opened, leaves the state Disconnected and
+                    // rethrows to the caller.
+                    InternalDisconnect();
                     OnStateChanged(ClientStates.Disconnected);
                     throw;
                 }

@@ -134,10 +134,12 @@ namespace LANTAVEX.Common.Clients
                 }
                 catch
                 {
+                    // Whatever was opened is closed again.
+                    InternalDisconnect();
                     OnStateChanged(ClientStates.Disconnected);
-                    // Every failure is rethrown as one general exception naming the serial port,
-                    // and the original exception is lost.
-                    throw new Exception("Не удалось подключиться к " + SerialPortName);
+                    // Every failure is rethrown as one general exception naming the serial port or
+                    // the bridge, and the original exception is lost.
+                    throw new Exception("Не удалось подключиться к " + (_isTcpConnection ? _hostname + ":" + _port : SerialPortName));
                 }
 
                 OnStateChanged(ClientStates.Connected);
@@ -148,44 +150,39 @@ namespace LANTAVEX.Common.Clients
         {
             lock (_syncRoot)
             {
-                // закрываем порт
-                if (!_isTcpConnection)
+                // закрываем порт; both links are looked at, since Connect and ConnectTcp set the
+                // kind of the new link before the old one is closed
+                if (_serialPort != null)
                 {
-                    if (_serialPort != null)
+                    try
                     {
-                        try
-                        {
-                            _serialPort.BaseStream.Close();
-                        }
-                        catch { /* ignored */ }
-
-                        try
-                        {
-                            _serialPort.Close();
-                        }
-                        catch { /* ignored */ }
-
-                        _serialPort = null;
+                        _serialPort.BaseStream.Close();
                     }
+                    catch { /* ignored */ }
+
+                    try
+                    {
+                        _serialPort.Close();
+                    }
+                    catch { /* ignored */ }
+
+                    _serialPort = null;
                 }
-                else
+                if (_tcpClient != null)
                 {
-                    if (_tcpClient != null)
+                    try
                     {
-                        try
-                        {
-                            _tcpClient.GetStream().Close();
-                        }
-                        catch { /* ignored */ }
-
-                        try
-                        {
-                            _tcpClient.Close();
-                        }
-                        catch { /* ignored */ }
-
-                        _tcpClient = null;
+                        _tcpClient.GetStream().Close();
                     }
+                    catch { /* ignored */ }
+
+                    try
+                    {
+                        _tcpClient.Close();
+                    }
+                    catch { /* ignored */ }
+
+                    _tcpClient = null;
                 }
 
                 // очищаем базу запросов

@@ -49,6 +49,8 @@ namespace Stubs
         public byte[] Flash { get; }
         /// <summary>The updates held; number 0 is the factory one and cannot be written.</summary>
         public List<byte[]> Updates { get; } = new List<byte[]>();
+        /// <summary>While set, no device answers, as on a line whose devices have stopped.</summary>
+        public bool Silent { get; set; }
 
         private readonly List<TcpListener> _listeners = new List<TcpListener>();
         private readonly List<Connection> _connections = new List<Connection>();
@@ -203,6 +205,7 @@ namespace Stubs
         {
             lock (_syncRoot)
             {
+                if (Silent) return new Packet[0];
                 switch (request.DestinationAddress)
                 {
                     case BprAddress: return AnswerBpr(request, peer);

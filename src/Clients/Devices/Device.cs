@@ -126,9 +126,10 @@ namespace LANTAVEX.Common.Clients.Devices
         {
             if (other == null) return false;
             if (ReferenceEquals(this, other)) return true;
-            // Two devices with the same address but different Info are not equal; GetHashCode is
-            // not overridden.
+            // Two devices with the same address but different Info are not equal.
             return Address == other.Address && Equals(Info, other.Info);
         }
+
+        public override int GetHashCode() => HashCode.Combine(Address, Info);
     }
 }

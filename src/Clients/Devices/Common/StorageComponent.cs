@@ -148,11 +148,10 @@ namespace LANTAVEX.Common.Clients.Devices.Common
                         {
                             if (j == numberOfAttempts - 1)
                             {
-                                // Setting j to 0 here, followed by the loop's j++, means a
-                                // continued retry round makes numberOfAttempts - 1 further
-                                // attempts, not numberOfAttempts.
+                                // Setting j to -1 here, followed by the loop's j++, gives a
+                                // continued retry round numberOfAttempts further attempts.
                                 if (continuePredicate.Invoke())
-                                    j = 0;
+                                    j = -1;
                                 else
                                     return;
                             }
@@ -357,6 +356,9 @@ namespace LANTAVEX.Common.Clients.Devices.Common
                         bytes = new byte[StorageInfo.SectionSize];
                     }
                 }
+
+                // Each run's Read clears the flag, so a Cancel is checked here before the next run.
+                if (_isCanceled) yield break;
             }
         }
 
