@@ -98,7 +98,10 @@ namespace LANTAVEX.Common.Tests
             Assert.Equal((decimal) ((LANTAVEX.Common.Packets.StorageData.ExtraInfo) marker.Y).WorkTime.Ticks, marker.X);
             Assert.Equal((marker.X, marker.X), (noise[0].X, skg.Entries["Канал 1 - сигнал"].Points[0].X));
             Assert.Equal(new[] { marker.X, noise[31].X }, Markers(skg, "Температура МК (°C)").Take(2).Select(p => p.X));
-            Assert.Equal(16, projects["flash СКГ-1 (4-20 мА) №5001 SKGDataSectionV1"].Entries.Keys.Count(k => k.StartsWith("Канал 1 (")));
+            // The sixteen parallel streams of a section start together.
+            var v1 = projects["flash СКГ-1 (4-20 мА) №5001 SKGDataSectionV1"].Entries.Where(e => e.Key.StartsWith("Канал 1 (")).ToList();
+            Assert.Equal(16, v1.Count);
+            Assert.Single(v1.Select(e => e.Value.Points[0].X).Distinct());
         }
 
         [Fact]
@@ -165,6 +168,16 @@ namespace LANTAVEX.Common.Tests
             Assert.Equal(new[] { markers[0], markers[1] }, Filter(markers));
             Assert.Equal("[К+ДА]", ((ITableMarker) markers[1].Y).GetTableValues()[1].ToString());
             Assert.Equal(2, Markers(proj, "Срабатывание алгоритма").Count);
+        }
+
+        [Fact]
+        public void ASectionWhoseValuesRunPastItsBytesStaysInvalid()
+        {
+            var old = new Old.SKGDataSection { Count = 4 * 600, DataRaw = new byte[Old.SKGDataSection.DataArrayLength] };
+            var section = new SKGDataSection { Count = 8, DataRaw = new byte[4] };
+            var v1 = new SKGDataSectionV1 { Count = 16, DataRaw = new byte[4] };
+            // Asked twice: the values decoded before the end of the bytes are not kept.
+            Assert.Equal(new bool[6], new[] { old.IsDataValid, old.IsDataValid, section.IsDataValid, section.IsDataValid, v1.IsDataValid, v1.IsDataValid });
         }
 
         /// <summary>Channel data, then its section table and the table's count.</summary>

@@ -115,7 +115,7 @@ namespace LANTAVEX.Common.Tests
         {
             var ack = new Acknowledge { PacketUnit = 5, PacketCommand = 2, PacketDeviceType = DeviceTypes.Storage, Result = AcknowledgeResults.Error, Message = "fault\0\0", SourceAddress = 2 };
             var text = RoundTrip<Acknowledge>(ack).ToString();
-            Assert.Equal("Ack Src: 2; Dest: 0; Unit: Storage [5]; Command: GetData [2]; Device: Storage; Result: Error Message: fault\0\0", text);
+            Assert.Equal("Ack Src: 2; Dest: 0; Unit: Storage [5]; Command: GetData [2]; Device: Storage; Result: Error Message: fault", text);
 
             var silent = RoundTrip<Acknowledge>(new Acknowledge { PacketUnit = 0x80, PacketCommand = 9, Result = AcknowledgeResults.UnitUnknow, Message = "" });
             Assert.Equal("Ack Src: 0; Dest: 0; Unit:  [128]; Command:  [9]; Device: Unknown; Result: UnitUnknow", silent.ToString());

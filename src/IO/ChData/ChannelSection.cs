@@ -96,9 +96,9 @@ namespace LANTAVEX.Common.IO.ChData
                 if ((long)Length - i < partLength) l = (int)((long)Length - i);
 
                 var count = l * valueByteSize;
-                // The return value of Read is not checked, so a short read leaves stale bytes from
+                // A short read, as in a truncated file, throws rather than leave stale bytes from
                 // the previous block in the buffer.
-                _stream.Read(buffer, 0, count);
+                _stream.ReadExactly(buffer, 0, count);
 
                 var array = (Array)LANTAVEXHelper.FromByteArray(buffer, 0, count, ValueType.Value.MakeArrayType());
                 // Block start time: block i begins i samples after TimeStamp, e.g. i = 2000 at 10

@@ -26,7 +26,16 @@ namespace LANTAVEX.Common.IO.Storage
 		public StorageFile(FileStream s)
 		{
 			_stream = s;
-			Metadata = StorageFileMetadata.Deserialize(s);
+			try
+			{
+				Metadata = StorageFileMetadata.Deserialize(s);
+			}
+			catch
+			{
+				// A file that does not open is closed again, since no object is left to close it.
+				Close();
+				throw;
+			}
 		}
 
 		public Section ReadSection(SectionMetadata meta)

@@ -33,13 +33,14 @@ namespace LANTAVEX.Common.IO.StorageOld
 				if (_data == null)
 				{
 					// Decoded lazily once; Count values are read from the variable-length bytes in
-					// DataRaw.
-					_data = new int[Count];
+					// DataRaw, and kept only once all of them are decoded.
+					int[] data = new int[Count];
 					int offset = 0;
 					for (int i = 0; i < Count; i++)
 					{
-						_data[i] = Decoder(DataRaw, ref offset);
+						data[i] = Decoder(DataRaw, ref offset);
 					}
+					_data = data;
 				}
 				return _data;
 			} 

@@ -23,7 +23,16 @@ namespace LANTAVEX.Common.IO.StorageOld
 		public StorageFile(FileStream s)
 		{
 			_stream = s;
-			Metadata = StorageFileMetadata.Deserialize(s);
+			try
+			{
+				Metadata = StorageFileMetadata.Deserialize(s);
+			}
+			catch
+			{
+				// A file that does not open is closed again, since no object is left to close it.
+				Close();
+				throw;
+			}
 		}
 
 		public Section ReadSection(SectionMetadata meta)

@@ -50,10 +50,10 @@ namespace LANTAVEX.Common.Packets.Common
                 packetUnit, PacketUnit, packetCommand, PacketCommand,
                 PacketDeviceType, Result );
             // A message that is empty after trimming NUL padding is left out. When it is not
-            // empty, the untrimmed text is appended.
+            // empty, the trimmed text is appended.
             string message = Message.Trim( '\0' );
             if (!string.IsNullOrEmpty( message ))
-                result += " Message: " + Message;
+                result += " Message: " + message;
             return result;
         }
     }

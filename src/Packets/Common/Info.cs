@@ -111,9 +111,9 @@ namespace LANTAVEX.Common.Packets.Common
 
         public override bool Equals(object obj) => Equals(obj as Info);
 
+        public override int GetHashCode() => HashCode.Combine(SerialNumber, DeviceType, DeviceRevision, BuildShortDateTime);
+
         public bool Equals(Info other) {
-            // Equals is overridden without GetHashCode, so hashed collections still use reference
-            // identity.
             if (other == null) return false;
             if (ReferenceEquals( this, other )) return true;
             return SerialNumber == other.SerialNumber

@@ -127,10 +127,12 @@ namespace LANTAVEX.Common.Packets.StorageData.SKG_1 {
         private int[] Data {
             get {
                 if (_data == null) {
-                    _data = new int[Count];
+                    // Kept only once every value is decoded, so a failure is met again next time.
+                    var data = new int[Count];
                     var offset = 0;
                     for (var i = 0; i < Count; ++i)
-                        _data[i] = DynamicIntCompressor.Decompress(DataRaw, ref offset);
+                        data[i] = DynamicIntCompressor.Decompress(DataRaw, ref offset);
+                    _data = data;
                 }
                 return _data;
             }
