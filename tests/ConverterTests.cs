@@ -135,7 +135,7 @@ namespace LANTAVEX.Common.Tests
                 Old.SKGDataSection.Coder(value, raw, ref offset);
             var section = new Old.SKGDataSection
             {
-                Metadata = new Old.SectionMetadata { SerialNumber = 77, DeviceType = DeviceTypes.SKG_1_CurrentLoop, Unit = 5, Сommand = command, ShortDateTime = new ShortDateTime(100 + workTime) },
+                Metadata = new Old.SectionMetadata { SerialNumber = 77, DeviceType = DeviceTypes.SKG_1_CurrentLoop, Unit = 5, Command = command, ShortDateTime = new ShortDateTime(100 + workTime) },
                 WorkTimeRaw = workTime, MCUTemperature = -5, MCUSupplyVoltageRaw = 132, SupplyVoltageRaw = 120, SelfControl = 3,
                 AlgorithmStates = new[] { new SKGAlgorithmState { AnswerLeak = answerLeak }, new SKGAlgorithmState() },
                 Count = 8, DataRaw = raw,

@@ -392,7 +392,7 @@ namespace Stubs
 
         private static T Header<T>(T section, DeviceTypes deviceType, uint serialNumber, byte command, uint workTime) where T : Section
         {
-            section.Metadata = new SectionMetadata { SerialNumber = serialNumber, Unit = (byte) Units.StorageData, Сommand = command, DeviceType = deviceType };
+            section.Metadata = new SectionMetadata { SerialNumber = serialNumber, Unit = (byte) Units.StorageData, Command = command, DeviceType = deviceType };
             section.WorkTimeRaw = workTime;
             section.BuildShortDateTime = new ShortDateTime(500000000);
             section.DeviceRevision = 1;

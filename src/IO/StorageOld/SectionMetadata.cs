@@ -17,7 +17,7 @@ namespace LANTAVEX.Common.IO.StorageOld
 
 		[SerializableField(4, CanBeSkiped = false)] public byte Unit { get; internal set; }
 
-		[SerializableField(5, CanBeSkiped = false)] public byte Сommand { get; internal set; }
+		[SerializableField(5, CanBeSkiped = false)] public byte Command { get; internal set; }
 
 		/// <summary>
 		/// Only Unit 5 counts as a non-empty section.

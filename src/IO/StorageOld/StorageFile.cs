@@ -41,7 +41,7 @@ namespace LANTAVEX.Common.IO.StorageOld
             // Parsed as a data section first; a Command other than 6 means a different section
             // type, returned as an invalid-type placeholder.
             SKGDataSection section = Serializer.Deserialize<SKGDataSection>(buf, 0, buf.Length);
-            if (section.Metadata.Сommand != 6) return new DummySection(false);
+            if (section.Metadata.Command != 6) return new DummySection(false);
             // The CRC32 covers everything after the first 4 bytes, which hold the Hash itself.
             int offset = 4;
             if (section.Metadata.Hash != CRC32.Calculate(buf, offset, buf.Length - offset)) return new DummySection(true, false);

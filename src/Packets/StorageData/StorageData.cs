@@ -201,7 +201,7 @@ namespace LANTAVEX.Common.Packets.StorageData
         public byte Unit { get; internal set; }
 
         [SerializableField(4, dimensional: true)]
-        public byte Сommand { get; internal set; }
+        public byte Command { get; internal set; }
 
         [SerializableField(5, dimensional: true)]
         public DeviceTypes DeviceType { get; internal set; }
@@ -219,7 +219,7 @@ namespace LANTAVEX.Common.Packets.StorageData
         {
             get
             {
-                ((LANTAVEXHelper)Helper.Instance).TryGetPacketType(new object[] { this.Unit, this.DeviceType, this.Сommand },
+                ((LANTAVEXHelper)Helper.Instance).TryGetPacketType(new object[] { this.Unit, this.DeviceType, this.Command },
                             out Type type);
                 return type;
             }
