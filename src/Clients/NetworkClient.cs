@@ -138,7 +138,7 @@ namespace LANTAVEX.Common.Clients
 
                     // The handshake sends the local UDP port to the device address 1 and expects a
                     // Connect reply carrying the session ports.
-                    var response = Send(new Packets.Common.GetConnect { UDPPort = (ushort) LocalUdpPort }, (byte) 1,
+                    var response = Send(new Packets.Common.GetConnect { UDPPort = (ushort) LocalUdpPort }, MainDeviceAddress,
                                         ConnectTimeout) as Packets.Common.Connect;
 
                     if (response != null)

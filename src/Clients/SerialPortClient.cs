@@ -124,7 +124,7 @@ namespace LANTAVEX.Common.Clients
                     });
 
                     // проверяем соединение
-                    var response = Send<Ping>((byte) 1, ConnectTimeout);
+                    var response = Send<Ping>(MainDeviceAddress, ConnectTimeout);
                     // A missing reply counts as a failed link and closes what was opened.
                     if (response == null)
                     {

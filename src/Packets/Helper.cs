@@ -35,7 +35,7 @@ namespace LANTAVEX.Common.Packets {
 
             // Units with the high bit set (0x80 and above) are device-specific, so the device type
             // becomes part of the key.
-            if (unit >= 0x80) {
+            if (unit >= (byte) Units.Devices) {
                 var deviceType = GetQualifier<ushort>( buffer, offset, length, DeviceTypeOffset );
                 qualifiers.Add( deviceType );
             }

@@ -48,7 +48,7 @@ namespace LANTAVEX.Common.IO.Storage
         public byte[] ReadSectionBytes(SectionMetadata meta)
 		{
 			// Reads the whole section, SectionSize bytes from its offset.
-			return ReadSectionBytes(meta, 0, (int)Metadata.StorageInfo.SectionSize);
+			return ReadSectionBytes(meta, 0, Metadata.StorageInfo.SectionSize);
 		}
 
 		public byte[] ReadSectionBytes(SectionMetadata meta, int offset, int length)

@@ -27,7 +27,7 @@ namespace LANTAVEX.Common.IO.StorageOld
 
 		[SerializableField(0x01)]     public ushort              Count           { get; internal set; }
 
-		[SerializableField(0x02, 2000)] public byte[]            DataRaw         { get; internal set; }
+		[SerializableField(0x02, DataArrayLength)] public byte[]            DataRaw         { get; internal set; }
 		private int[] Data { 
 			get { 
 				if (_data == null)

@@ -52,7 +52,7 @@ namespace LANTAVEX.Common.IO.StorageOld
 
 		public byte[] ReadSectionBytes(SectionMetadata meta)
         {
-            return ReadSectionBytes(meta, 0, (int)Metadata.StorageInfo.SectionSize);
+            return ReadSectionBytes(meta, 0, Metadata.StorageInfo.SectionSize);
         }
 
         public byte[] ReadSectionBytes(SectionMetadata meta, int offset, int length)

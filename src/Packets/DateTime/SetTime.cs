@@ -49,7 +49,7 @@ namespace LANTAVEX.Common.Packets.DateTime
             YearRaw           = (byte)(utcTime.Year- 2000);
             Month        = (byte)(utcTime.Month);
             // DayOfWeek numbering: Sunday is 0, Saturday is 6.
-            Weekday      = (byte)((int)utcTime.DayOfWeek);
+            Weekday      = (byte)utcTime.DayOfWeek;
             Day          = (byte)(utcTime.Day);
             Hour         = (byte)(utcTime.Hour);
             Minute       = (byte)(utcTime.Minute);

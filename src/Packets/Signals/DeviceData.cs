@@ -63,7 +63,7 @@ namespace LANTAVEX.Common.Packets.Signals
         /// <summary>
         /// Packet period in 100 ns ticks. At 10 packets per second this is 1,000,000.
         /// </summary>
-        public double PacketStepTicks => 10000000 / PacketRate;
+        public double PacketStepTicks => TimeSpan.TicksPerSecond / PacketRate;
 
         /// <summary>
         /// The trailing payload takes the rest of the frame.

@@ -207,9 +207,9 @@ namespace LANTAVEX.Common.Packets.StorageData
         public DeviceTypes DeviceType { get; internal set; }
 
         /// <summary>
-        /// A record is treated as empty unless its Unit byte equals 0x81.
+        /// A record is treated as empty unless its Unit byte is the StorageData unit, 0x81.
         /// </summary>
-        public bool IsEmpty => this.Unit != 0x81;
+        public bool IsEmpty => this.Unit != (byte) Units.StorageData;
 
         /// <summary>
         /// Looks up the packet class by unit, device type and command. It is null when no class is
@@ -219,7 +219,7 @@ namespace LANTAVEX.Common.Packets.StorageData
         {
             get
             {
-                ((LANTAVEXHelper)Helper.Instance).TryGetPacketType(new object[] { this.Unit, this.DeviceType, this.Command },
+                Helper.Instance.TryGetPacketType(new object[] { this.Unit, this.DeviceType, this.Command },
                             out Type type);
                 return type;
             }

@@ -115,7 +115,7 @@ namespace LANTAVEX.Common.Clients.Devices.Common
                 ms.Seek(0, SeekOrigin.Begin);
 
                 var blockNumber = (ushort)0;
-                var buffer = new byte[64];
+                var buffer = new byte[SetUpdate.DataLength];
                 var count = ms.Length / buffer.Length;
 
                 for (var i = 0; i < count; i++)
@@ -326,7 +326,7 @@ namespace LANTAVEX.Common.Clients.Devices.Common
             if (tmpList.Count != 0)
                 list.Add(new Tuple<uint, uint>((uint)tmpList[0] * StorageInfo.SectionSize, (uint)(tmpList.Count * StorageInfo.SectionSize)));
 
-            var state = new ReadState(list.Sum(tuple => (long)tuple.Item2));
+            var state = new ReadState(list.Sum(tuple => tuple.Item2));
             var bytes = new byte[StorageInfo.SectionSize];
             var length = 0;
             foreach (var item in list)
@@ -339,7 +339,7 @@ namespace LANTAVEX.Common.Clients.Devices.Common
                     {
                         // Request chunks need not align to section boundaries, so one chunk can
                         // finish one section and start the next.
-                        var count = Math.Min((int) (StorageInfo.SectionSize - length), b.Length - position);
+                        var count = Math.Min(StorageInfo.SectionSize - length, b.Length - position);
 
                         Buffer.BlockCopy(b, position, bytes, length, count);
                         position += count;
@@ -394,7 +394,7 @@ namespace LANTAVEX.Common.Clients.Devices.Common
         {
             _isCanceled = false;
 
-            var maxSections = Math.Min((int)(StorageInfo.MaxRequestSize / length), 65536);
+            var maxSections = Math.Min((int)(StorageInfo.MaxRequestSize / length), GetSectionsData.MaxSectionsCount);
             var sum = startSection + sectionsCount;
 
             for (; startSection < sum; startSection += maxSections)

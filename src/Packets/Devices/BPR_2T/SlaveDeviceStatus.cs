@@ -23,7 +23,7 @@ namespace LANTAVEX.Common.Packets.Devices.BPR_2T
         /// Bits 4 to 11 hold the current: raw 40 gives (40*0.625+40)/10 = 6.5 mA and raw 0 gives 4
         /// mA.
         /// </summary>
-        public double CurrentLoopAmperage => (((_value >> 4) & 0xff) * 0.625 + MaxCurrentLoopAmperage)/10.0;
+        public double CurrentLoopAmperage => (((_value >> 4) & 0xff) * 0.625 + MinCurrentLoopAmperage * 10)/10.0;
 
         /// <summary>
         /// Index in this array is the bit number of the indicator in _value (bits 0 to 3).
@@ -65,7 +65,7 @@ namespace LANTAVEX.Common.Packets.Devices.BPR_2T
         /// </summary>
         public SlaveDeviceStatus(double currentLoopAmperage, params Bpr2TLeds[] activeLeds)
         {
-            uint currentLoopAmperageRaw = (uint)((currentLoopAmperage * 10 - MaxCurrentLoopAmperage) / 0.625);
+            uint currentLoopAmperageRaw = (uint)((currentLoopAmperage * 10 - MinCurrentLoopAmperage * 10) / 0.625);
             
             _value = currentLoopAmperageRaw << 4;
 
