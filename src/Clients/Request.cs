@@ -48,7 +48,7 @@ namespace LANTAVEX.Common.Clients
         {
             // Leaving the enumeration disposes the collection, so a late response makes Add throw,
             // and IsResponse then returns false.
-            using (var enumerator = _responseCollection)
+            using (_responseCollection)
             {
                 while (true)
                 {

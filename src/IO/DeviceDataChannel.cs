@@ -143,7 +143,7 @@ namespace LANTAVEX.Common.IO
             // channel, data.Channel.
             Buffer.BlockCopy(data.RowData, (this.DestDataChannelId.Channel - data.Channel) * channelDataLength, rowData, 0, channelDataLength);
 
-            ADCData retVal = new ADCData()
+            return new ADCData()
             {
                 TimeStamp = data.TimeStamp,
                 Channel = DestDataChannelId.Channel,
@@ -151,9 +151,6 @@ namespace LANTAVEX.Common.IO
                 RowData = rowData,
                 TypeBits = data.TypeBits
             };
-
-
-            return retVal;
         }
     }
 }

@@ -45,13 +45,13 @@ namespace LANTAVEX.Common.IO
         {
             // The converter is picked from the source file name; its progress is forwarded to the
             // static ConverterProgressChanged event.
-            IConverter firstConverter = Converter.GetConverter(srcFileName);
-            firstConverter.ProgressChanged += (sender, progress) => OnProgressChanged(progress);
+            IConverter converter = Converter.GetConverter(srcFileName);
+            converter.ProgressChanged += (sender, progress) => OnProgressChanged(progress);
 
             string[] projFilePaths;
             try
             {
-                projFilePaths = firstConverter.Convert(srcFileName, destFolder);
+                projFilePaths = converter.Convert(srcFileName, destFolder);
             }
             catch (Exception ex)
             {
@@ -59,14 +59,12 @@ namespace LANTAVEX.Common.IO
                 // as the inner exception.
                 throw new Exception("Во время конвертации произошла ошибка.", ex);
             }
-            converterStatistics = firstConverter.GetStatistics();
+            converterStatistics = converter.GetStatistics();
 
             // Opened read-only; the caller owns the returned files.
-            ProjFile[] projFiles = projFilePaths
+            return projFilePaths
                 .Select(file => ProjFile.Open(file, LANTAVEX.IO.Hierarchy.OpenMode.Read))
                 .ToArray();
-
-            return projFiles;
         }
 
         /// <summary>

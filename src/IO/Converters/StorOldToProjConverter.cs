@@ -36,7 +36,7 @@ namespace LANTAVEX.Common.IO.Converters
 
             // Each recorded section is paired with its work time, which is read straight from raw
             // bytes at the field offset of SKGDataSection.
-            var isWorkTimeExist = GetSectionWorkTimes(storFile);
+            var workTimes = GetSectionWorkTimes(storFile);
 
             List<SectionMetadata> sectionsToRead = storFile.Metadata.Metadata.Where(meta => meta.IsRecordedInFile).ToList();
                
@@ -48,7 +48,7 @@ namespace LANTAVEX.Common.IO.Converters
                        (from m
                          in sectionsToRead
                                 join t
-                                in isWorkTimeExist
+                                in workTimes
                                 on m.Index equals t.Item1
                                 orderby t.Item2
                                 select new { Metadata = m, WorkTime = t.Item2 })
@@ -58,7 +58,7 @@ namespace LANTAVEX.Common.IO.Converters
             List<string> fileNames = new List<string>();
             foreach (var group in groups)
             {
-                string fileName = IntrenalConvert(destFolder,
+                string fileName = InternalConvert(destFolder,
                     Path.GetFileNameWithoutExtension(srcFileName),
                     group.Key.DeviceType, 
                     group.Key.SerialNumber, 
@@ -77,7 +77,7 @@ namespace LANTAVEX.Common.IO.Converters
             return fileNames.ToArray();
         }
 
-        string IntrenalConvert(string folder, string projName,
+        string InternalConvert(string folder, string projName,
             DeviceTypes device, 
             uint serialNumber, 
             List<SectionMetadata> sectionsToRead,

@@ -45,18 +45,17 @@ namespace LANTAVEX.Common.IO.Converters
 
             // Each group holds its first section as a representative, followed by all of its
             // members.
-            var tmp = sectionsToRead
+            SectionGroups = sectionsToRead
                 .GroupBy(m => new { m.DeviceType, m.SerialNumber, m.ContentType })
-                .Select(g => new Tuple<SectionMetadata, List<SectionMetadata>>(g.First(), g.ToList()));
-
-            SectionGroups = tmp.ToList();
+                .Select(g => new Tuple<SectionMetadata, List<SectionMetadata>>(g.First(), g.ToList()))
+                .ToList();
         }
 
         public string[] Convert(string srcFileName, string destFolder)
         {
             // Work times are always read with the SKG_1 layout, whatever the content type of a
             // section.
-            var isWorkTimeExist = GetSectionWorkTimes(_storFile);
+            var workTimes = GetSectionWorkTimes(_storFile);
 
             List<SectionMetadata> sectionsToRead = _storFile.Metadata.Metadata.Where(meta => meta.IsRecordedInFile).ToList();
 
@@ -65,7 +64,7 @@ namespace LANTAVEX.Common.IO.Converters
                        (from m
                          in sectionsToRead
                          join t
-                         in isWorkTimeExist
+                         in workTimes
                          on m.Index equals t.Item1
                          orderby t.Item2
                          select new { Metadata = m, WorkTime = t.Item2 }).Select(m => m.Metadata)
@@ -74,7 +73,7 @@ namespace LANTAVEX.Common.IO.Converters
             List<string> fileNames = new List<string>();
             foreach (var group in groups)
             {
-                string fileName = IntrenalConvert(destFolder,
+                string fileName = InternalConvert(destFolder,
                     Path.GetFileNameWithoutExtension(srcFileName),
                     group.Key.DeviceType,
                     group.Key.SerialNumber,
@@ -92,7 +91,7 @@ namespace LANTAVEX.Common.IO.Converters
             return fileNames.ToArray();
         }
 
-        string IntrenalConvert(string folder, string projName,
+        string InternalConvert(string folder, string projName,
             DeviceTypes device,
             uint serialNumber,
             Type contentType,

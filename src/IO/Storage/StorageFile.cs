@@ -41,8 +41,7 @@ namespace LANTAVEX.Common.IO.Storage
 		public Section ReadSection(SectionMetadata meta)
 		{
 			byte[] buf = ReadSectionBytes(meta);
-            Section section= Section.Deserialize(meta, buf);
-            return section;
+            return Section.Deserialize(meta, buf);
 		}
 
         public byte[] ReadSectionBytes(SectionMetadata meta)
@@ -60,8 +59,7 @@ namespace LANTAVEX.Common.IO.Storage
 			if (offset < 0 || length < 0 || (long)meta.Offset + offset + length > _stream.Length)
 				throw new InvalidDataException("Секция выходит за пределы файла.");
 			_stream.Position = meta.Offset + offset;
-			byte[] buf = _stream.ReadExact(length);
-			return buf;
+			return _stream.ReadExact(length);
 		}
 
 		public void Close()

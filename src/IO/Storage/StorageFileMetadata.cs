@@ -50,25 +50,23 @@ namespace LANTAVEX.Common.IO.Storage
 			if (count < 0 || (long)info.MinByteLength * count > remaining)
 				throw new InvalidDataException("Неверное количество секций в файле.");
 			int byteLength = info.MinByteLength * count;
-			SectionMetadata[] array = LANTAVEXHelper.FromByteArray<SectionMetadata[]>(inputStream, byteLength, requireKnownLength: false);
+			SectionMetadata[] metadata = LANTAVEXHelper.FromByteArray<SectionMetadata[]>(inputStream, byteLength, requireKnownLength: false);
 			// Section data starts right after the descriptors, and each recorded section occupies
 			// SectionSize bytes; for example, with SectionSize 512 and descriptors ending at 100,
 			// sections sit at 100, 612, 1124.
-			uint num = (uint)inputStream.Position;
-			for (int i = 0; i < array.Length; i++)
+			uint offset = (uint)inputStream.Position;
+			for (int i = 0; i < metadata.Length; i++)
 			{
 				// Index is the position in the file, not a stored field.
-				array[i].Index = i;
-				if (array[i].IsRecordedInFile)
+				metadata[i].Index = i;
+				if (metadata[i].IsRecordedInFile)
 				{
-					array[i].Offset = num;
-					num += storageInfo.SectionSize;
+					metadata[i].Offset = offset;
+					offset += storageInfo.SectionSize;
 				}
 			}
 
-			StorageFileMetadata result = new StorageFileMetadata(deviceInfo, storageInfo, array);
-
-			return result;
+			return new StorageFileMetadata(deviceInfo, storageInfo, metadata);
 		}
 	}
 }

@@ -131,9 +131,9 @@ namespace LANTAVEX.Common.IO.StorageOld
             if(proj.Entries.ContainsKey(_pointCollectionNames[0])) return;
 
             // Tick spacing between samples at 8 Hz: 10,000,000 / 8 = 1,250,000 ticks.
-            var a =  TimeSpan.FromSeconds(1).Ticks / (double)SampleRate;
+            var step = TimeSpan.FromSeconds(1).Ticks / (double)SampleRate;
             foreach (var pointCollectionName in _regularPointCollectionNames)
-                proj.Add(new RegularPointCollection<int>(proj.Hierarchy.Root, pointCollectionName, a));
+                proj.Add(new RegularPointCollection<int>(proj.Hierarchy.Root, pointCollectionName, step));
 
             proj.Add(new PointCollection<sbyte>(proj.Hierarchy.Root, _pointCollectionNames[0]));
             proj.Add(new PointCollection<double>(proj.Hierarchy.Root, _pointCollectionNames[1]));

@@ -61,8 +61,7 @@ namespace LANTAVEX.Common.IO.StorageOld
 			if (offset < 0 || length < 0 || (long)meta.Offset + offset + length > _stream.Length)
 				throw new InvalidDataException("Секция выходит за пределы файла.");
 			_stream.Position = meta.Offset + offset;
-			byte[] buf = _stream.ReadExact(length);
-			return buf;
+			return _stream.ReadExact(length);
         }
 
         public void Close()

@@ -60,9 +60,7 @@ namespace LANTAVEX.Common.IO.StorageOld
 				}
 			}
             
-			var result = new StorageFileMetadata(deviceInfo, storageInfo, metadata);
-
-			return result;
+			return new StorageFileMetadata(deviceInfo, storageInfo, metadata);
 		}
 
 	}

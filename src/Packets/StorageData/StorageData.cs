@@ -96,7 +96,7 @@ namespace LANTAVEX.Common.Packets.StorageData
 
         public override string ToString()
         {
-            var result = $"Тип: {DeviceInfo.DeviceType.GetDescription()}\n" +
+            return $"Тип: {DeviceInfo.DeviceType.GetDescription()}\n" +
                          $"Серийный номер: {DeviceInfo.SerialNumber}\n" +
                          $"Дата сборки ПО: {DeviceInfo.BuildDateTime:yyyy.MM.dd HH:mm:ss}\n" +
                          $"Ревизия: {DeviceInfo.DeviceRevisionString}\n\n" +
@@ -105,7 +105,6 @@ namespace LANTAVEX.Common.Packets.StorageData
                          $"Время работы: {WorkTime}\n" +
                          $"Конфигурация от БПР: {Configuration}\n" +
                          $"Статус устройства: {Status}\n";
-            return result;
         }
     }
 

@@ -124,7 +124,7 @@ namespace LANTAVEX.Common.Clients.Devices.Common
 
                     for (var j = 0; j < numberOfAttempts; j++)
                     {
-                        var isId = false;
+                        var isAccepted = false;
 
                         Packet response = null;
 
@@ -142,9 +142,9 @@ namespace LANTAVEX.Common.Clients.Devices.Common
                         
                         Update update;
                         if ((update = response as Update)?.BlockNumber == blockNumber)
-                            isId = true;
+                            isAccepted = true;
 
-                        if (!isId)
+                        if (!isAccepted)
                         {
                             if (j == numberOfAttempts - 1)
                             {
@@ -446,8 +446,8 @@ namespace LANTAVEX.Common.Clients.Devices.Common
             {
                 Debug.WriteLine($"Дочитывание {index.Item2} байт");
 
-                var buffer1 = this.InternalReadData(offset + index.Item1, index.Item2, numberOfAttempts, continuePredicate, state);
-                Buffer.BlockCopy(buffer1, 0, bytes, (int) index.Item1, buffer1.Length);
+                var rereadBytes = this.InternalReadData(offset + index.Item1, index.Item2, numberOfAttempts, continuePredicate, state);
+                Buffer.BlockCopy(rereadBytes, 0, bytes, (int) index.Item1, rereadBytes.Length);
             }
 
             return bytes;
@@ -491,9 +491,9 @@ namespace LANTAVEX.Common.Clients.Devices.Common
                 var end = (uint) ((int) (index.Item1 + index.Item2 - 1)/length);
 
                 Debug.WriteLine($"Дочитывание {index.Item2} байт");
-                var buffer1 = InternalReadSectionsData(startSection + (int)start, (int)(end - start) + 1, offset, length, numberOfAttempts, continuePredicate, state);
+                var rereadBytes = InternalReadSectionsData(startSection + (int)start, (int)(end - start) + 1, offset, length, numberOfAttempts, continuePredicate, state);
 
-                Buffer.BlockCopy(buffer1, 0, bytes, (int)start * length, buffer1.Length);
+                Buffer.BlockCopy(rereadBytes, 0, bytes, (int)start * length, rereadBytes.Length);
             }
 
             return bytes;

@@ -42,16 +42,16 @@ namespace LANTAVEX.Common.Packets.Devices.BPR_2T
                     // dictionary stays empty. Mode4 and modes above 7 get no text.
                     if (this.LineAndSensor.SlaveDeviceInfo != null && this.LineAndSensor.SlaveDeviceInfo.DeviceType == DeviceTypes.SKG_1_CurrentLoop)
                     {
-                        var Leds = this.Config.Leds;
-                        BPR_2T_LedGlowStatuses SwitchedOff = BPR_2T_LedGlowStatuses.SwitchedOff;
+                        var leds = this.Config.Leds;
+                        BPR_2T_LedGlowStatuses switchedOff = BPR_2T_LedGlowStatuses.SwitchedOff;
                         // Text is chosen only by whether the mode is SwitchedOff; any other status
                         // gives the second text.
-                        _ledDescriptions[Bpr2TLeds.Mode1] = Leds[Bpr2TLeds.Mode1] == SwitchedOff ? "Вывод сигнала ОУ на ОУ2 - выкл." : "Вывод сигнала ОУ на ОУ2 - вкл.";
-                        _ledDescriptions[Bpr2TLeds.Mode2] = Leds[Bpr2TLeds.Mode2] == SwitchedOff ? "Время индикации ОУ - 90 сек." : "Время индикации ОУ - контроль";
-                        _ledDescriptions[Bpr2TLeds.Mode3] = Leds[Bpr2TLeds.Mode3] == SwitchedOff ? "Вывод самоконтроля на ОУ - выкл." : "Вывод самоконтроля на ОУ - вкл.";
-                        _ledDescriptions[Bpr2TLeds.Mode5] = Leds[Bpr2TLeds.Mode5] == SwitchedOff ? "Звуковая индикация - выкл." : "Звуковая индикация - вкл.";
-                        _ledDescriptions[Bpr2TLeds.Mode6] = Leds[Bpr2TLeds.Mode6] == SwitchedOff ? "Длительность - короткая" : "Длительность - большая";
-                        _ledDescriptions[Bpr2TLeds.Mode7] = Leds[Bpr2TLeds.Mode7] == SwitchedOff ? "Уровень утечки - низкий" : "Уровень утечки - высокий";
+                        _ledDescriptions[Bpr2TLeds.Mode1] = leds[Bpr2TLeds.Mode1] == switchedOff ? "Вывод сигнала ОУ на ОУ2 - выкл." : "Вывод сигнала ОУ на ОУ2 - вкл.";
+                        _ledDescriptions[Bpr2TLeds.Mode2] = leds[Bpr2TLeds.Mode2] == switchedOff ? "Время индикации ОУ - 90 сек." : "Время индикации ОУ - контроль";
+                        _ledDescriptions[Bpr2TLeds.Mode3] = leds[Bpr2TLeds.Mode3] == switchedOff ? "Вывод самоконтроля на ОУ - выкл." : "Вывод самоконтроля на ОУ - вкл.";
+                        _ledDescriptions[Bpr2TLeds.Mode5] = leds[Bpr2TLeds.Mode5] == switchedOff ? "Звуковая индикация - выкл." : "Звуковая индикация - вкл.";
+                        _ledDescriptions[Bpr2TLeds.Mode6] = leds[Bpr2TLeds.Mode6] == switchedOff ? "Длительность - короткая" : "Длительность - большая";
+                        _ledDescriptions[Bpr2TLeds.Mode7] = leds[Bpr2TLeds.Mode7] == switchedOff ? "Уровень утечки - низкий" : "Уровень утечки - высокий";
                     }
                 }
 
