@@ -113,7 +113,10 @@ namespace LANTAVEX.Common.Tests
             // A local UDP port already taken leaves the session without UDP data, and does not
             // stop the next connect or disconnect.
             _standIn.Start();
-            using (new System.Net.Sockets.UdpClient(udpPort))
+            // The client lets its UDP port go in its own Disconnected handler, just after State changes.
+            System.Net.Sockets.UdpClient taken = null;
+            WaitFor(() => { try { taken = new System.Net.Sockets.UdpClient(udpPort); return true; } catch (System.Net.Sockets.SocketException) { return false; } });
+            using (taken)
             {
                 client.Connect("127.0.0.1", _standIn.TcpPort, udpPort);
                 client.Disconnect();
@@ -245,7 +248,8 @@ namespace LANTAVEX.Common.Tests
             var states = States(client);
 
             _standIn.Dispose();
-            WaitFor(() => client.State == ClientStates.Connecting);
+            // A refused attempt is Connecting for a moment only, so the recorded states are watched.
+            WaitFor(() => { lock (states) return states.Contains(ClientStates.Connecting); });
             System.Threading.Thread.Sleep(500);
             _standIn.Start();
             WaitFor(() => client.State == ClientStates.Connected);
