@@ -140,8 +140,7 @@ namespace LANTAVEX.Common.Clients.Devices.Common
                         if ((acknowledge = response as Packets.Common.Acknowledge)?.Result == AcknowledgeResults.Error)
                             throw new Exception(acknowledge.ToString());
                         
-                        Update update;
-                        if ((update = response as Update)?.BlockNumber == blockNumber)
+                        if ((response as Update)?.BlockNumber == blockNumber)
                             isAccepted = true;
 
                         if (!isAccepted)
